@@ -30,11 +30,11 @@ namespace Binarysharp.Assemblers.Fasm {
                     }
                     else if (match.Groups[4].Success) {
                         bool bytes = match.Groups[4].Value == "b";
+                        //Split at the commas outside double quotes.
+                        List<string> items = Regex.Matches(match.Groups[5].Value, "(?:\"[^\"]*\"|[^,\"])+|\"").Select(item => item.Value.Trim()).ToList();
                         for (long count = match.Groups[3].Success ? Evaluate(match.Groups[3].Value, here, value) : 1; count > 0; count--) {
                             here = origin + output.Count;
-                            //Split at the commas outside double quotes.
-                            foreach (Match item in Regex.Matches(match.Groups[5].Value, "(?:\"[^\"]*\"|[^,\"])+|\"")) {
-                                string text = item.Value.Trim();
+                            foreach (string text in items) {
                                 bool quoted = bytes && Regex.IsMatch(text, "^\".*\"$");
                                 output.AddRange(quoted ? Encoding.UTF8.GetBytes(text.Substring(1, text.Length - 2)) : BitConverter.GetBytes(Evaluate(text, here, value)).Take(bytes ? 1 : 8));
                             }
