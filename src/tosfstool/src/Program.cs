@@ -28,10 +28,10 @@ namespace tosfstool {
             string[] filepaths = Directory.GetFiles(args[3]);
             int vi = 0;
             ulong total_sectors = 0;
-            ulong ftruncate_extra = 0;
+            ulong first_sector = 0;
             //Generate the FAT entries for the files in the FAT.
             foreach (string filepath in filepaths) {
-                ftruncate_extra = total_sectors;
+                first_sector = total_sectors;
                 total_sectors += (ulong)new FileInfo(filepath).Length / 501;
                 if ((ulong)new FileInfo(filepath).Length % 501 > 0) {
                     total_sectors++;
@@ -39,7 +39,7 @@ namespace tosfstool {
                 finalassembly.Add("e" + vi.ToString() + ":");
                 finalassembly.Add("db 1");
                 if (new FileInfo(filepath).Length != 0) {
-                    finalassembly.Add("dq " + "(filedata/512)+" + ftruncate_extra.ToString());
+                    finalassembly.Add("dq " + "(filedata/512)+" + first_sector.ToString());
                 }
                 else {
                     finalassembly.Add("dq 0");
@@ -59,13 +59,13 @@ namespace tosfstool {
             //Assemble fs
             byte[] filesystem = FasmNet.Assemble(finalassembly.ToArray(), 104857600, 5);
             byte[] tempdata = new byte[(Int32.Parse(args[1]) * 1024 * 1024) - filesystem.Length];
-            ftruncate_extra = 0;
+            first_sector = 0;
             total_sectors = 0;
 
             ulong cur_sector = 0;
             //Write the sectors of each file into the data area
             foreach (string filepath in filepaths) {
-                ftruncate_extra = total_sectors;
+                first_sector = total_sectors;
                 total_sectors += (ulong)new FileInfo(filepath).Length / 501;
                 if ((ulong)new FileInfo(filepath).Length % 501 > 0) {
                     total_sectors++;
