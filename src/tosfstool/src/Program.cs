@@ -59,13 +59,11 @@ namespace tosfstool {
             //Assemble fs
             byte[] filesystem = FasmNet.Assemble(finalassembly.ToArray(), 104857600, 5);
             byte[] tempdata = new byte[(Int32.Parse(args[1]) * 1024 * 1024) - filesystem.Length];
-            first_sector = 0;
             total_sectors = 0;
 
             ulong cur_sector = 0;
             //Write the sectors of each file into the data area
             foreach (string filepath in filepaths) {
-                first_sector = total_sectors;
                 total_sectors += (ulong)new FileInfo(filepath).Length / 501;
                 if ((ulong)new FileInfo(filepath).Length % 501 > 0) {
                     total_sectors++;
