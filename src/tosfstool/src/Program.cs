@@ -26,7 +26,7 @@ namespace tosfstool {
             };
 
             string[] filepaths = Directory.GetFiles(args[3]);
-            int vi = 0;
+            int entry_index = 0;
             ulong total_sectors = 0;
             ulong first_sector = 0;
             //Generate the FAT entries for the files in the FAT.
@@ -36,7 +36,7 @@ namespace tosfstool {
                 if ((ulong)new FileInfo(filepath).Length % 501 > 0) {
                     total_sectors++;
                 }
-                finalassembly.Add("e" + vi.ToString() + ":");
+                finalassembly.Add("e" + entry_index.ToString() + ":");
                 finalassembly.Add("db 1");
                 if (new FileInfo(filepath).Length != 0) {
                     finalassembly.Add("dq " + "(filedata/512)+" + first_sector.ToString());
@@ -45,8 +45,8 @@ namespace tosfstool {
                     finalassembly.Add("dq 0");
                 }
                 finalassembly.Add("db \"" + Path.GetFileName(filepath).Replace("$@DIRECTORY@$", "/") + "\"");
-                finalassembly.Add("times 256-($-e" + vi.ToString() + ") db 0");
-                vi++;
+                finalassembly.Add("times 256-($-e" + entry_index.ToString() + ") db 0");
+                entry_index++;
             }
 
             finalassembly.Add("times " + (fat_size_sectors * 512).ToString() + "-($-fat) db 0");
